@@ -54,7 +54,8 @@ namespace Rally
 
             // Strips the C#-style wrapper "new Vector3(...)" and the 'f' float suffixes, and turns
             // "Heading:" into a '|' separator. For example, "new Vector3(10.5f, -20f, 30f)
-            // Heading: 90f" becomes "10.5, -20, 30 | 90".
+            // Heading: 90f" becomes "10.5, -20, 30 | 90". The table lines already have a '|'
+            // before the label and become "x, y, z | | h", so the heading is read from the last part.
             string cleaned = trimmed.Replace("new Vector3(", "").Replace(")", "").Replace("Heading:", "|").Replace("f", "");
             string[] parts = cleaned.Split('|');
             if (parts.Length < 1)
@@ -77,7 +78,7 @@ namespace Rally
             float heading = (float)(_rng.NextDouble() * 360.0);
             if (parts.Length >= 2)
             {
-                float.TryParse(parts[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out heading);
+                float.TryParse(parts[parts.Length - 1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out heading);
             }
 
             bp = new WildlifeSpotBlueprint
