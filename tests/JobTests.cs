@@ -4,6 +4,7 @@
  */
 using GTA;
 using GTA.Math;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -138,7 +139,7 @@ namespace Rally.Tests
             Tick();
             Assert.True(ghost.Position.DistanceTo(Rally1Start) < 0.5f);
 
-            Assert.True(TickUntil(() => Host.Reports.Contains(Go), 7));
+            WaitForGo();
             Thread.Sleep(200);
             Tick();
             Assert.True(ghost.Position.DistanceTo(firstCheckpoint) < 0.5f);
@@ -181,13 +182,14 @@ namespace Rally.Tests
             Host.Knock(knocked, true);
             Tick();
             Host.Knock(knocked, false);
-            TickUntil(() => false, 2.5);
-            Assert.Null(knocked.CurrentTask);
-            Assert.True(TickUntil(() => knocked.CurrentTask != null, 1.5));
+            var risen = Stopwatch.StartNew();
+            Assert.True(TickUntil(() => knocked.CurrentTask != null, 4));
+            Assert.InRange(risen.Elapsed.TotalSeconds, 2.9, 4);
 
+            // The first change of animation comes 6.5 to 15 seconds after the spawn.
+            Assert.True(TickUntil(() => crowd.Skip(1).Any(p => p.CurrentTask != firstTasks[crowd.IndexOf(p)]), 16));
             Assert.All(crowd.Skip(1), p => Assert.True(AngleBetween(p.Heading, Heading(p.Position, Car.Position)) < 2f));
             Assert.Contains(Host.Reports, r => Regex.IsMatch(r, "^speech: \\d+ (GENERIC_CHEER|CHEER_HIGH|CHEER|APPLAUSE|GENERIC_WHISTLE)$"));
-            Assert.Contains(crowd.Skip(1), p => p.CurrentTask != firstTasks[crowd.IndexOf(p)]);
         }
 
         [Fact]

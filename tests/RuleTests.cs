@@ -106,7 +106,7 @@ namespace Rally.Tests
             TickUntil(() => false, 2);
             Host.Key(Script, Keys.Subtract, false);
             int retiring = Host.Reports.Count(r => r.StartsWith("subtitle: Retiring"));
-            Assert.True(TickUntil(() => Host.Reports.Contains(Go), 5));
+            WaitForGo();
             TickUntil(() => false, 1);
             Assert.Equal(retiring, Host.Reports.Count(r => r.StartsWith("subtitle: Retiring")));
             Assert.DoesNotContain(Host.Reports, r => r.Contains("Race retired"));

@@ -80,7 +80,13 @@ namespace Rally.Tests
         protected void StartAndWaitForGo()
         {
             StartAt(Rally1Reg);
-            Assert.True(TickUntil(() => Host.Reports.Contains(Go), 7));
+            WaitForGo();
+        }
+
+        protected void WaitForGo()
+        {
+            int before = Host.Reports.Count(r => r == Go);
+            Assert.True(TickUntil(() => Host.Reports.Count(r => r == Go) > before, 7));
         }
 
         protected static Blip RaceBlip() => Host.Blips.SingleOrDefault(b => b.Name == "Rally Checkpoint" || b.Name == "Rally Finish");
