@@ -150,7 +150,9 @@ namespace Rally.Tests
         {
             StartAt(Rally1Reg);
             Host.Key(Script, Keys.Subtract, true);
+            var held = Stopwatch.StartNew();
             Assert.True(TickUntil(() => Host.Reports.Contains("notification: ~y~Race retired.~w~ Teleported back to registration."), 7));
+            Assert.InRange(held.Elapsed.TotalSeconds, 5.0, 5.5);
             foreach (int second in new[] { 5, 4, 3, 2, 1 })
                 Assert.Contains("subtitle: Retiring in ~r~" + second + "s~w~...", Host.Reports);
             Assert.True(Car.Position.DistanceTo(Rally1Reg + new Vector3(0f, 0f, 0.35f)) < 0.01f);
@@ -244,6 +246,7 @@ namespace Rally.Tests
                         continue;
                     seen++;
                     Assert.InRange(AngleBetween(animal.Heading, heading), 0f, 25f);
+                    Tick();
                     Assert.Null(animal.CurrentTask);
                     Host.Goto(spot + new Vector3(0f, 0f, 30f), 0f);
                     Tick();
