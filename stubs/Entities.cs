@@ -85,13 +85,11 @@ namespace GTA
 
     public abstract class Entity
     {
-        private Vector3 _position;
-
         internal Entity(Model model, Vector3 position, float heading)
         {
             Handle = ++World.LastHandle;
             Model = model;
-            _position = position;
+            Position = position;
             Heading = heading;
             World.Entities.Add(Handle, this);
         }
@@ -99,11 +97,7 @@ namespace GTA
         public int Handle { get; }
         public Model Model { get; }
 
-        public virtual Vector3 Position
-        {
-            get => _position;
-            set => _position = value;
-        }
+        public virtual Vector3 Position { get; set; }
 
         /// <summary>
         /// Pitch, roll and yaw in degrees; the yaw is the heading.
@@ -161,7 +155,7 @@ namespace GTA
         }
 
         /// <summary>
-        /// The vehicle the ped sits in, or null on foot; Seat is its seat there.
+        /// The vehicle the ped sits in, or null on foot; Seat (stand-in only) is its seat there.
         /// </summary>
         public Vehicle CurrentVehicle { get; private set; }
         public int Seat { get; private set; }
