@@ -21,7 +21,6 @@ namespace GTA
         public static List<string> LastFrameText { get; private set; } = new List<string>();
         public static List<string> LastFrameMarkers { get; private set; } = new List<string>();
         public static List<string> LastFrameLights { get; private set; } = new List<string>();
-        public static int ClockHours { get; set; } = 12;
 
         internal static List<string> FrameText = new List<string>();
         internal static List<string> FrameMarkers = new List<string>();

@@ -106,7 +106,7 @@ namespace GTA.Native
                 case Hash.HAS_ANIM_DICT_LOADED:
                     return Host.LoadedAnimDicts.Contains((string)args[0].Value);
                 case Hash.GET_CLOCK_HOURS:
-                    return Host.ClockHours;
+                    return 12; // the stand-in's clock stands at noon
                 case Hash.GET_GROUND_Z_FOR_3D_COORD:
                 case Hash.IS_PED_FALLING:
                 case Hash.IS_PED_GETTING_UP:
