@@ -355,7 +355,7 @@ namespace Rally
 
         /// <summary>
         /// True only when the front passenger seat (index 0) reports free and the passenger-count
-        /// query returns zero or more. Any native failure counts as no seat.
+        /// query returns at least one. Any native failure counts as no seat.
         /// </summary>
         private bool HasFreeFrontPassengerSeat(Vehicle veh)
         {
@@ -366,7 +366,7 @@ namespace Rally
                 if (!seatFree) return false;
 
                 int maxPassengers = Function.Call<int>(Hash.GET_VEHICLE_MAX_NUMBER_OF_PASSENGERS, veh.Handle);
-                return maxPassengers >= 0;
+                return maxPassengers > 0;
             }
             catch
             {

@@ -23,7 +23,7 @@ namespace Rally
         private const string SupportUrl = "https://support.example/donate";
         private const string ModPageUrl = "https://mods.example/gta5/mods/0";
 
-        private const double TwoHoursMs = 60 * 60 * 1000;
+        private const double TwoHoursMs = 2 * 60 * 60 * 1000;
         /// <summary>
         /// A 60 ms spacing gives about 16.7 ghost samples per second of racing.
         /// </summary>
