@@ -665,7 +665,7 @@ namespace Rally
             _tvHeliLastUpdateSec = nowSec;
             // Starts the orbit 135 degrees past the car's heading, converted to radians. The dt of
             // 0 below leaves this angle unchanged for the first placement.
-            _tvHeliOrbitAngleRad = ((targetVeh.Heading + 135.0f) * Math.PI / 180.0);
+            _tvHeliOrbitAngleRad = (targetVeh.Heading + 135.0f) * Math.PI / 180.0;
 
             Vector3 startPos = ComputeTvHeliTargetPos(targetVeh, nowSec, 0);
             float startHeading = ComputeHeadingToward(startPos, targetVeh.Position, targetVeh.Heading);

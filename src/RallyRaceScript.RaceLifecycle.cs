@@ -230,8 +230,7 @@ namespace Rally
             ClearStageProps();
 
             string[] lines = GetPropLinesForEvent(eventType);
-            int i;
-            for (i = 0; i < lines.Length; i++)
+            for (int i = 0; i < lines.Length; i++)
             {
                 StagePropBlueprint bp;
                 if (!TryParseStagePropLine(lines[i], out bp))
@@ -272,8 +271,7 @@ namespace Rally
 
         private void ClearStageProps()
         {
-            int i;
-            for (i = 0; i < _spawnedStageProps.Count; i++)
+            for (int i = 0; i < _spawnedStageProps.Count; i++)
             {
                 Prop p = _spawnedStageProps[i];
                 if (p != null && p.Exists())
@@ -423,7 +421,7 @@ namespace Rally
                 // Minimize GTA V window first.
                 if (gameHandle != IntPtr.Zero)
                 {
-                    ShowWindowAsync(gameHandle, 6);
+                    ShowWindowAsync(gameHandle, SW_MINIMIZE);
                 }
 
                 // A short pause lets the minimize take effect before the browser is launched.
@@ -832,8 +830,7 @@ namespace Rally
             Ped playerPed = Game.Player.Character;
 
             Vehicle[] vehicles = World.GetAllVehicles();
-            int i;
-            for (i = 0; i < vehicles.Length; i++)
+            for (int i = 0; i < vehicles.Length; i++)
             {
                 Vehicle v = vehicles[i];
                 if (v == null || !v.Exists())
@@ -848,8 +845,7 @@ namespace Rally
                 if (v == _tvHeli)
                     continue;
 
-                Vector3 p = v.Position;
-                if (p.DistanceTo(center) > radius)
+                if (v.Position.DistanceTo(center) > radius)
                     continue;
 
                 // Parked and empty vehicles are removed as well, not only traffic.
@@ -857,36 +853,34 @@ namespace Rally
             }
 
             Ped[] peds = World.GetAllPeds();
-            int j;
-            for (j = 0; j < peds.Length; j++)
+            for (int j = 0; j < peds.Length; j++)
             {
-                Ped p0 = peds[j];
-                if (p0 == null || !p0.Exists())
+                Ped ped = peds[j];
+                if (ped == null || !ped.Exists())
                     continue;
 
-                if (p0 == playerPed)
+                if (ped == playerPed)
                     continue;
 
-                if (p0.IsPlayer)
+                if (ped.IsPlayer)
                     continue;
 
-                if (p0 == _tvHeliPilot)
+                if (ped == _tvHeliPilot)
                     continue;
 
-                if (p0 == _coDriverPed)
+                if (ped == _coDriverPed)
                     continue;
 
-                if (IsCrowdPed(p0))
+                if (IsCrowdPed(ped))
                     continue;
 
-                if (IsWildlifePed(p0))
+                if (IsWildlifePed(ped))
                     continue;
 
-                Vector3 p = p0.Position;
-                if (p.DistanceTo(center) > radius)
+                if (ped.Position.DistanceTo(center) > radius)
                     continue;
 
-                p0.Delete();
+                ped.Delete();
             }
         }
 
@@ -894,12 +888,12 @@ namespace Rally
         {
             // Plays the named sound from the mini-game sound set at the front end, not at a
             // position in the world.
-            Function.Call(Hash.PLAY_SOUND_FRONTEND, -1, (InputArgument)"321", (InputArgument)"HUD_MINI_GAME_SOUNDSET", true);
+            Function.Call(Hash.PLAY_SOUND_FRONTEND, -1, "321", "HUD_MINI_GAME_SOUNDSET", true);
         }
 
         private void PlayGoSound()
         {
-            Function.Call(Hash.PLAY_SOUND_FRONTEND, -1, (InputArgument)"GO", (InputArgument)"HUD_MINI_GAME_SOUNDSET", true);
+            Function.Call(Hash.PLAY_SOUND_FRONTEND, -1, "GO", "HUD_MINI_GAME_SOUNDSET", true);
         }
     }
 }
