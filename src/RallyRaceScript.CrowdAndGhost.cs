@@ -289,7 +289,6 @@ namespace Rally
             EnsureCrowdAnimDictsLoaded();
 
             double sessionNowMs = _sessionTimer.Elapsed.TotalMilliseconds;
-            int spawnedCount = 0;
 
             for (int i = 0; i < crowdLines.Length; i++)
             {
@@ -346,7 +345,6 @@ namespace Rally
 
                     ApplyCrowdAnimation(member, initialPresetIndex, sessionNowMs, randomizeStartPhase: true);
                     _spawnedCrowdPeds.Add(member);
-                    spawnedCount++;
                 }
 
                 // The model is released whether or not the ped was created; peds already spawned
