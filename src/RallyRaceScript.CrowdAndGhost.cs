@@ -469,8 +469,8 @@ namespace Rally
                 float worldBackwardHeading = ComputeHeadingToward(ped.Position, carPos, ped.Heading);
                 Function.Call(Hash.SET_ENTITY_HEADING, ped.Handle, worldBackwardHeading);
                 
-                Vector3 startStumbleGround = SnapPositionToGround(ped.Position + (awayDir * 1.8f));
-                Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, ped.Handle, startStumbleGround.X, startStumbleGround.Y, startStumbleGround.Z, 2.6f, 1200, worldBackwardHeading, 0.20f);
+                Vector3 stumbleTarget = SnapPositionToGround(ped.Position + (awayDir * 1.8f));
+                Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, ped.Handle, stumbleTarget.X, stumbleTarget.Y, stumbleTarget.Z, 2.6f, 1200, worldBackwardHeading, 0.20f);
                 member.UsingScenarioFallback = false;
             }
             else
@@ -780,7 +780,7 @@ namespace Rally
                         continue;
 
                     double timeMs;
-                    float pX, pY, pZ, rP, rH, rR;
+                    float pX, pY, pZ, rX, rY, rZ;
 
                     if (!double.TryParse(parts[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out timeMs))
                         continue;
@@ -790,11 +790,11 @@ namespace Rally
                         continue;
                     if (!float.TryParse(parts[3].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out pZ))
                         continue;
-                    if (!float.TryParse(parts[4].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out rP))
+                    if (!float.TryParse(parts[4].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out rX))
                         continue;
-                    if (!float.TryParse(parts[5].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out rH))
+                    if (!float.TryParse(parts[5].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out rY))
                         continue;
-                    if (!float.TryParse(parts[6].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out rR))
+                    if (!float.TryParse(parts[6].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out rZ))
                         continue;
 
                     // Frames are kept in file order with no sorting, so playback relies on the
@@ -803,7 +803,7 @@ namespace Rally
                     {
                         TimeMs = timeMs,
                         Position = new Vector3(pX, pY, pZ),
-                        Rotation = new Vector3(rP, rH, rR)
+                        Rotation = new Vector3(rX, rY, rZ)
                     });
                 }
 
